@@ -49,7 +49,7 @@ namespace AIServerComputerControl {
         internal OverlayLayer(Size dimensions, Action<Bitmap> draw) {
             this.dimensions = dimensions;
             // Layered + transparent to hits + topmost + toolwindow (no taskbar) + no activation.
-            CreateHandle(new CreateParams { Style = unchecked((int)0x80000000),
+            CreateHandle(new CreateParams { Caption = "", Style = unchecked((int)0x80000000),
                 ExStyle = 0x00080000 | 0x00000020 | 0x00000008 | 0x00000080 | 0x08000000 });
             try {
                 dc = CreateCompatibleDC(IntPtr.Zero);
@@ -93,7 +93,8 @@ namespace AIServerComputerControl {
             if (previous != IntPtr.Zero && previous != new IntPtr(-1)) SelectObject(dc, previous);
             if (bitmap != IntPtr.Zero) DeleteObject(bitmap);
             if (dc != IntPtr.Zero) DeleteDC(dc);
-            DestroyHandle();
+            // Mono's X11 driver takes every window for a control's and throws here; the window is left to the process.
+            try { DestroyHandle(); } catch (InvalidCastException) { }
         }
     }
 }
