@@ -27,13 +27,11 @@ internal static class Harness {
 
     internal static object Make(Type type, params object[] args) { return Activator.CreateInstance(type, Any, null, args, null); }
 
-    internal static string Hash(string path) { return (string)Connect.Type("OpenCodeConnect").Call("Hash", null, path); }
-
     // A valid ticket for this process's executable, with the given fields changed (null removes one).
     internal static string Ticket(params string[] changes) {
         Dictionary<string, object> fields = new Dictionary<string, object> {
             { "origin", "https://ai.example.test/" }, { "protocol", "1" }, { "proof", "temp-" + new string('a', 32) },
-            { "token", new string('b', 64) }, { "version", Hash(Application.ExecutablePath) }, { "session", "7" }
+            { "token", new string('b', 64) }, { "version", Connect.Type("OpenCodeConnect").Call("Hash", null, Application.ExecutablePath) }, { "session", "7" }
         };
         for (int i = 0; i < changes.Length; i += 2)
             if (changes[i + 1] == null) fields.Remove(changes[i]); else fields[changes[i]] = changes[i + 1];
@@ -93,8 +91,8 @@ internal sealed class UiThread {
     internal void Send(Action action) { context.Send(delegate { action(); }, null); }
 
     // The 10 s are below the 15 s after which a session kills a helper that did not stop.
-    internal void Ended(int milliseconds = 10000) {
-        Assert.True(ended.Wait(milliseconds), "the UI thread did not end");
+    internal void Ended() {
+        Assert.True(ended.Wait(10000), "the UI thread did not end");
         if (error != null) throw error;
     }
 }

@@ -93,7 +93,7 @@ namespace AIServerComputerControl {
             if (previous != IntPtr.Zero && previous != new IntPtr(-1)) SelectObject(dc, previous);
             if (bitmap != IntPtr.Zero) DeleteObject(bitmap);
             if (dc != IntPtr.Zero) DeleteDC(dc);
-            // Mono's X11 driver takes every window for a control's and throws here; the window is left to the process.
+            // Mono's X11 driver casts the window to a control's and throws; the window then ends with the process.
             try { DestroyHandle(); } catch (InvalidCastException) { }
         }
     }
