@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
 using System.Runtime.InteropServices;
@@ -228,23 +227,22 @@ internal static class OpenCodeConnect {
 
         private void Draw() {
             long elapsed = age.ElapsedMilliseconds;
-            long phaseElapsed = captureAge.ElapsedMilliseconds;
+            long captureElapsed = captureAge.ElapsedMilliseconds;
             long idle = activityIdle.ElapsedMilliseconds;
             bool pointer = age.IsRunning && elapsed < (following ? 6000 : 950 + FadeDuration);
-            bool phaseGlow = captureAge.IsRunning && phaseElapsed < 950 + FadeDuration;
+            bool captureGlow = captureAge.IsRunning && captureElapsed < 950 + FadeDuration;
             bool activityGlow = active || (activityIdle.IsRunning && idle < ActivityHold + FadeDuration);
-            if (System.Threading.Volatile.Read(ref stopped) != 0 || (!pointer && !phaseGlow && !activityGlow)) { Hide(); return; }
+            if (System.Threading.Volatile.Read(ref stopped) != 0 || (!pointer && !captureGlow && !activityGlow)) { Hide(); return; }
             if (pointer && following) position = OverlayLayer.PointerPosition(position);
             byte pointerOpacity = pointer ? CueOpacity(elapsed, following) : (byte)0;
-            byte phaseOpacity = phaseGlow ? CueOpacity(phaseElapsed, false) : (byte)0;
+            byte captureOpacity = captureGlow ? CueOpacity(captureElapsed, false) : (byte)0;
             byte activityOpacity = activityGlow
                 ? (active || idle < ActivityHold ? (byte)255
                     : (byte)(255 * (ActivityHold + FadeDuration - idle) / FadeDuration))
                 : (byte)0;
-            Point glowPoint = pointer ? position : (phaseGlow ? capturePosition : activityPosition);
-            DrawGlow(glowPoint,
-                System.Math.Max((byte)(Math.Max(pointerOpacity, phaseOpacity)), activityOpacity));
-            timer.Interval = pointer || phaseGlow || (activityGlow && !active && idle >= ActivityHold) ? 16 : 100;
+            Point glowPoint = pointer ? position : (captureGlow ? capturePosition : activityPosition);
+            DrawGlow(glowPoint, Math.Max(Math.Max(pointerOpacity, captureOpacity), activityOpacity));
+            timer.Interval = pointer || captureGlow || (activityGlow && !active && idle >= ActivityHold) ? 16 : 100;
             if (!pointer) { if (layer != null) layer.Hide(); return; }
             try {
                 if (layer == null) layer = CreatePointer();
